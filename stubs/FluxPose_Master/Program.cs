@@ -25,6 +25,42 @@ namespace FluxPose_Master
         {
             return JsonConvert.SerializeObject(new { ID, firmwareSize = firmware.Length, firmwareSHA256 = Convert.ToHexString(SHA256.HashData(firmware)), buttonPresses });
         }
+
+        byte[] received = Array.Empty<byte>();
+
+        //a firmware upload: its size, the chunks, then the check of size and SHA-256
+        public (EndpointConnectionRequestResult, string) HandleRequest(Span<byte> request)
+        {
+            var data = request.Slice(sizeof(int));
+            var requestID = (DeviceRequestIDs)BitConverter.ToInt32(request);
+            if (requestID == DeviceRequestIDs.DFU_BEGIN)
+            {
+                received = new byte[BitConverter.ToInt32(data)];
+            }
+            else if (requestID == DeviceRequestIDs.DFU_WRITE)
+            {
+                int offset = BitConverter.ToInt32(data);
+                if (offset + data.Length - sizeof(int) > received.Length)
+                {
+                    return (EndpointConnectionRequestResult.Failed, "Chunk past the firmware's size");
+                }
+                data.Slice(sizeof(int)).CopyTo(received.AsSpan(offset));
+            }
+            else if (requestID == DeviceRequestIDs.DFU_FINISH)
+            {
+                if (BitConverter.ToInt32(data) != received.Length || !data.Slice(sizeof(int), 32).SequenceEqual(SHA256.HashData(received)))
+                {
+                    return (EndpointConnectionRequestResult.Failed, "Size or checksum does not match");
+                }
+                firmware = received;
+                Console.WriteLine($"Device {ID} has new firmware ({firmware.Length} bytes)" + (data[sizeof(int) + 32] == 1 ? ", restarting" : ""));
+            }
+            else
+            {
+                return (EndpointConnectionRequestResult.UnknownRequest, "Unknown device request");
+            }
+            return (EndpointConnectionRequestResult.Success, "");
+        }
     }
 
     class MasterConnection(bool admin) : EndpointConnection
@@ -39,6 +75,11 @@ namespace FluxPose_Master
             {
                 string[] request = Encoding.UTF8.GetString(receivedPayload).Split('?', 2);
                 (result, answer) = Program.AnswerBlindUIRequest(request[0], request[1]);
+            }
+            else if (admin && requestID == (int)MasterAdminEndpointRequestIDs.MASTER_DEVICE_REQUEST)
+            {
+                uint deviceID = BitConverter.ToUInt32(receivedPayload);
+                (result, answer) = Program.devices.TryGetValue(deviceID, out var device) ? device.HandleRequest(receivedPayload.Slice(sizeof(uint))) : (EndpointConnectionRequestResult.Failed, "Unknown device " + deviceID);
             }
             responsePayloadSize = Encoding.UTF8.GetBytes(answer, responsePayload);
             return result;

@@ -16,6 +16,14 @@ namespace LEO_NET_Shared
             MASTER_DEVICE_REQUEST,
             MASTER_DEVICE_BUTTON_PRESS,
         }
+
+        //the first int of a request that the Master passes on to a device
+        public enum DeviceRequestIDs
+        {
+            DFU_BEGIN,
+            DFU_WRITE,
+            DFU_FINISH,
+        }
     }
 
     //sends a request to a device through the Master

@@ -15,7 +15,8 @@ namespace FluxPose_UI.Tests
 
         public ProgramFixture()
         {
-            foreach (var file in Directory.GetFiles(BuiltProgramFolder, "*", SearchOption.AllDirectories))
+            //without the settings that a user's run left there
+            foreach (var file in Directory.GetFiles(BuiltProgramFolder, "*", SearchOption.AllDirectories).Where(file => !file.EndsWith("UI_settings.json")))
             {
                 string copy = Path.Combine(folder, Path.GetRelativePath(BuiltProgramFolder, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy)!);

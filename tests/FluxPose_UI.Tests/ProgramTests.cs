@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace FluxPose_UI.Tests
@@ -60,6 +63,71 @@ namespace FluxPose_UI.Tests
             ProgramFixture.WaitUntil(() => File.Exists(opened));
             Thread.Sleep(500);
             Assert.Equal("https://example.com/\n", File.ReadAllText(opened));
+        }
+    
+        string DeviceFirmwareSHA256(int deviceID)
+        {
+            return (string)JObject.Parse((string)JObject.Parse(fixture.Get("/master/device?query=" + deviceID))["data"]!)["firmwareSHA256"]!;
+        }
+
+        void Upload(int deviceID, byte[] firmware)
+        {
+            fixture.http.PostAsync($"/uploadFirmware/{deviceID}/", new ByteArrayContent(firmware)).Result.EnsureSuccessStatusCode();
+        }
+
+        [Fact]
+        public void FirmwareReachesTheDevice()
+        {
+            byte[] firmware = RandomNumberGenerator.GetBytes(10000);
+            Upload(1, firmware);
+            ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(1) == Convert.ToHexString(SHA256.HashData(firmware)));
+        }
+
+        [Fact]
+        public void ZippedFirmwareReachesTheDeviceUnzipped()
+        {
+            byte[] firmware = RandomNumberGenerator.GetBytes(5000);
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            {
+                archive.CreateEntry("firmware.bin").Open().Write(firmware);
+            }
+            Upload(2, zip.ToArray());
+            ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(2) == Convert.ToHexString(SHA256.HashData(firmware)));
+        }
+
+        [Fact]
+        public void FirmwareForAnUnknownDeviceChangesNoDevice()
+        {
+            string devices = fixture.Get("/master/devices?query=");
+            Upload(9, RandomNumberGenerator.GetBytes(5000));
+            Thread.Sleep(2000);
+            Assert.Equal(devices, fixture.Get("/master/devices?query="));
+        }
+
+        [Fact]
+        public void WatchedFirmwareIsUploadedWhenWrittenAndOnDemand()
+        {
+            string file = Path.Combine(fixture.folder, "watched.bin");
+            Assert.Contains("OK", fixture.Post("/setFirmwareWatcher/1/", JsonConvert.SerializeObject(file)));
+            Assert.Contains(file, fixture.Get("/getFirmwareWatcherPath/1/"));
+            byte[] firmware = RandomNumberGenerator.GetBytes(3000);
+            File.WriteAllBytes(file, firmware);
+            ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(1) == Convert.ToHexString(SHA256.HashData(firmware)));
+
+            Upload(1, new byte[100]);
+            ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(1) == Convert.ToHexString(SHA256.HashData(new byte[100])));
+            Assert.Contains("OK", fixture.Post("/forceFirmwareWatcherUpload/1/", ""));
+            Assert.Equal(Convert.ToHexString(SHA256.HashData(firmware)), DeviceFirmwareSHA256(1));
+            fixture.Post("/setFirmwareWatcher/1/", "\"\"");
+        }
+
+        [Fact]
+        public void WatcherOnAMissingFolderIsRefused()
+        {
+            Assert.Contains("Directory not found", fixture.Post("/setFirmwareWatcher/2/", "\"/nonexistent/firmware.bin\""));
+            Assert.Contains("\"path\":\"null\"", fixture.Get("/getFirmwareWatcherPath/2/"));
+            Assert.Contains("No file watcher for device", fixture.Post("/forceFirmwareWatcherUpload/2/", ""));
         }
     }
 }
