@@ -20,6 +20,7 @@ namespace FluxPose_Master
         public uint ID;
         public byte[] firmware = Array.Empty<byte>();
         public int buttonPresses;
+        public string Name => "device/" + ID;
 
         public string ToJson()
         {
@@ -53,6 +54,7 @@ namespace FluxPose_Master
                     return (EndpointConnectionRequestResult.Failed, "Size or checksum does not match");
                 }
                 firmware = received;
+                Program.Publish(this);
                 Console.WriteLine($"Device {ID} has new firmware ({firmware.Length} bytes)" + (data[sizeof(int) + 32] == 1 ? ", restarting" : ""));
             }
             else
@@ -66,6 +68,7 @@ namespace FluxPose_Master
     class MasterConnection(bool admin) : EndpointConnection
     {
         public readonly bool admin = admin;
+        public readonly ConcurrentDictionary<string, bool> subscribed = new();
 
         public override EndpointConnectionRequestResult HandleRequest(int requestID, Span<byte> receivedPayload, Span<byte> responsePayload, out int responsePayloadSize)
         {
@@ -81,8 +84,36 @@ namespace FluxPose_Master
                 uint deviceID = BitConverter.ToUInt32(receivedPayload);
                 (result, answer) = Program.devices.TryGetValue(deviceID, out var device) ? device.HandleRequest(receivedPayload.Slice(sizeof(uint))) : (EndpointConnectionRequestResult.Failed, "Unknown device " + deviceID);
             }
+            else if (!admin && requestID == (int)SubscriptionRequestIDs.SUBSCRIPTION_GET_TAGS)
+            {
+                (result, answer) = (EndpointConnectionRequestResult.Success, JsonConvert.SerializeObject(Program.devices.Values.ToDictionary(device => device.Name, device => new[] { "device" })));
+            }
+            else if (!admin && requestID == (int)SubscriptionRequestIDs.SUBSCRIPTION_SUBSCRIBE)
+            {
+                string name = Encoding.UTF8.GetString(receivedPayload.Slice(1));
+                var device = Program.devices.Values.FirstOrDefault(device => device.Name == name);
+                (result, answer) = device == null ? (EndpointConnectionRequestResult.Failed, "Unknown subscription " + name) : (EndpointConnectionRequestResult.Success, "");
+                if (device != null)
+                {
+                    subscribed[name] = true;
+                    if (receivedPayload[0] == 0)
+                    {
+                        SendUpdate(device);
+                    }
+                }
+            }
+            else if (!admin && requestID == (int)SubscriptionRequestIDs.SUBSCRIPTION_CLEAR)
+            {
+                subscribed.Clear();
+                (result, answer) = (EndpointConnectionRequestResult.Success, "");
+            }
             responsePayloadSize = Encoding.UTF8.GetBytes(answer, responsePayload);
             return result;
+        }
+
+        public void SendUpdate(Device device)
+        {
+            SendMessage(Encoding.UTF8.GetBytes(device.Name + "\n" + device.ToJson()));
         }
 
         public override void OnDisconnected(string reason)
@@ -171,8 +202,18 @@ namespace FluxPose_Master
                     {
                         connection.SendMessage(message);
                     }
+                    Publish(device);
                     Console.WriteLine("Button pressed on device " + deviceID);
                 }
+            }
+        }
+
+        //sends the device's new value to each connection subscribed to it
+        public static void Publish(Device device)
+        {
+            foreach (var connection in connections.Keys.Where(connection => connection.subscribed.ContainsKey(device.Name)))
+            {
+                connection.SendUpdate(device);
             }
         }
 

@@ -24,6 +24,14 @@ namespace LEO_NET_Shared
             DFU_WRITE,
             DFU_FINISH,
         }
+
+        //the first int of a request to the Master's subscription endpoint
+        public enum SubscriptionRequestIDs
+        {
+            SUBSCRIPTION_GET_TAGS,
+            SUBSCRIPTION_SUBSCRIBE,
+            SUBSCRIPTION_CLEAR,
+        }
     }
 
     //sends a request to a device through the Master

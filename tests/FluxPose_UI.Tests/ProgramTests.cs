@@ -1,6 +1,8 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
+using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -128,6 +130,31 @@ namespace FluxPose_UI.Tests
             Assert.Contains("Directory not found", fixture.Post("/setFirmwareWatcher/2/", "\"/nonexistent/firmware.bin\""));
             Assert.Contains("\"path\":\"null\"", fixture.Get("/getFirmwareWatcherPath/2/"));
             Assert.Contains("No file watcher for device", fixture.Post("/forceFirmwareWatcherUpload/2/", ""));
+        }
+    
+        [Fact]
+        public async Task SubscriptionBringsEachNewValueOfTheDevice()
+        {
+            await using var hub = new HubConnectionBuilder().WithUrl(new Uri(fixture.http.BaseAddress!, "/subcriptionHub")).Build();
+            var updates = new BlockingCollection<string>();
+            hub.On<string, string>("SubscriptionUpdate", (name, json) => updates.Add(name + " " + json));
+            await hub.StartAsync();
+            ProgramFixture.WaitUntil(() => hub.InvokeAsync<bool>("IsSubscriptionServerConnected").Result);
+            await hub.InvokeAsync("GetTags");
+            Assert.Equal(new[] { "device/1", "device/2" }, await hub.InvokeAsync<string[]>("GetSubscriptionsWithTag", "device"));
+            Assert.Empty(await hub.InvokeAsync<string[]>("GetSubscriptionsWithTag", "tracker"));
+
+            await hub.InvokeAsync("SubscribeToDevice", "device/1");
+            Assert.True(updates.TryTake(out var update, 5000));
+            Assert.StartsWith("device/1 {\"ID\":1,", update);
+            Upload(1, new byte[1234]);
+            Assert.True(updates.TryTake(out update, 10000));
+            Assert.Contains("\"firmwareSize\":1234,", update);
+
+            await hub.InvokeAsync("ClearSubscriptions");
+            Upload(1, new byte[10]);
+            ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(1) == Convert.ToHexString(SHA256.HashData(new byte[10])));
+            Assert.False(updates.TryTake(out _, 1000));
         }
     }
 }
