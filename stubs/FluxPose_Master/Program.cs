@@ -1,6 +1,6 @@
 // Stand-in for the FluxPose Master (not available here): a plain console program, not the real Master.
-// It advertises its endpoints every second to 127.0.0.1:6962, answers the UI's requests from two stand-in
-// devices (IDs 1 and 2), and takes "press N" on its standard input as a button press on device N.
+// It advertises its endpoints every second to 127.0.0.1:6962, answers the UI's requests and subscriptions from
+// two stand-in devices (IDs 1 and 2), and takes "press N" on its standard input as a button press on device N.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;

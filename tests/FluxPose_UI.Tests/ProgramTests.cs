@@ -11,6 +11,13 @@ namespace FluxPose_UI.Tests
     public class ProgramTests(ProgramFixture fixture) : IClassFixture<ProgramFixture>
     {
         [Fact]
+        public void PageAndSignalRScriptAreServedFromTheEmbeddedFiles()
+        {
+            Assert.Contains("<title>FluxPose</title>", fixture.Get("/index.html"));
+            Assert.Contains("HubConnectionBuilder", fixture.Get("/signalr.min.js"));
+        }
+
+        [Fact]
         public void MasterRequestsAreAnsweredThroughTheStartedMaster()
         {
             var devices = JObject.Parse(fixture.Get("/master/devices?query="));
