@@ -92,14 +92,18 @@ namespace FluxPose_Master
             {
                 string name = Encoding.UTF8.GetString(receivedPayload.Slice(1));
                 var device = Program.devices.Values.FirstOrDefault(device => device.Name == name);
-                (result, answer) = device == null ? (EndpointConnectionRequestResult.Failed, "Unknown subscription " + name) : (EndpointConnectionRequestResult.Success, "");
-                if (device != null)
+                if (device == null)
+                {
+                    (result, answer) = (EndpointConnectionRequestResult.Failed, "Unknown subscription " + name);
+                }
+                else
                 {
                     subscribed[name] = true;
                     if (receivedPayload[0] == 0)
                     {
                         SendUpdate(device);
                     }
+                    (result, answer) = (EndpointConnectionRequestResult.Success, "");
                 }
             }
             else if (!admin && requestID == (int)SubscriptionRequestIDs.SUBSCRIPTION_CLEAR)
