@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Net;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
@@ -90,6 +91,11 @@ namespace FluxPose_UI.Tests
             byte[] firmware = RandomNumberGenerator.GetBytes(10000);
             Upload(1, firmware);
             ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(1) == Convert.ToHexString(SHA256.HashData(firmware)));
+
+            //another web page may not send firmware
+            var foreignUpload = new HttpRequestMessage(HttpMethod.Post, "/uploadFirmware/1/") { Content = new ByteArrayContent(new byte[50]) };
+            foreignUpload.Headers.Add("Origin", "http://example.com");
+            Assert.Equal(HttpStatusCode.Forbidden, fixture.http.Send(foreignUpload).StatusCode);
         }
 
         [Fact]
@@ -103,6 +109,16 @@ namespace FluxPose_UI.Tests
             }
             Upload(2, zip.ToArray());
             ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(2) == Convert.ToHexString(SHA256.HashData(firmware)));
+
+            //a .zip file without firmware is not uploaded as it is
+            var zipWithoutFirmware = new MemoryStream();
+            using (var archive = new ZipArchive(zipWithoutFirmware, ZipArchiveMode.Create, true))
+            {
+                archive.CreateEntry("readme.txt").Open().Write(new byte[10]);
+            }
+            Upload(2, zipWithoutFirmware.ToArray());
+            Thread.Sleep(2000);
+            Assert.Equal(Convert.ToHexString(SHA256.HashData(firmware)), DeviceFirmwareSHA256(2));
         }
 
         [Fact]
@@ -128,6 +144,19 @@ namespace FluxPose_UI.Tests
             ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(1) == Convert.ToHexString(SHA256.HashData(new byte[100])));
             Assert.Contains("OK", fixture.Post("/forceFirmwareWatcherUpload/1/", ""));
             Assert.Equal(Convert.ToHexString(SHA256.HashData(firmware)), DeviceFirmwareSHA256(1));
+
+            //a file that is gone when it is read leaves the watcher working
+            File.Delete(file);
+            File.WriteAllBytes(file, new byte[20]);
+            File.Delete(file);
+            Thread.Sleep(4000);
+            byte[] newFirmware = RandomNumberGenerator.GetBytes(3000);
+            File.WriteAllBytes(file, newFirmware);
+            ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(1) == Convert.ToHexString(SHA256.HashData(newFirmware)));
+            File.Delete(file);
+            Assert.Contains("Could not find file", fixture.Post("/forceFirmwareWatcherUpload/1/", ""));
+            File.WriteAllBytes(file, firmware);
+            ProgramFixture.WaitUntil(() => DeviceFirmwareSHA256(1) == Convert.ToHexString(SHA256.HashData(firmware)));
             fixture.Post("/setFirmwareWatcher/1/", "\"\"");
         }
 

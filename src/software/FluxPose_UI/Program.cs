@@ -132,8 +132,18 @@ namespace Photino.FluxPose_UI
                 if (firmwareFileWatchers.TryGetValue(deviceID, out var watcher))
                 {
                     watcher.EnableRaisingEvents = false;
-                    StartFirmwareUpload(deviceID, File.ReadAllBytes(watcher.Path + "/" + watcher.Filter));
-                    watcher.EnableRaisingEvents = true;
+                    try
+                    {
+                        StartFirmwareUpload(deviceID, File.ReadAllBytes(watcher.Path + "/" + watcher.Filter));
+                    }
+                    catch (Exception ex)
+                    {
+                        return (string?)JsonConvert.SerializeObject(new { result = "Error", error = ex.Message });
+                    }
+                    finally
+                    {
+                        watcher.EnableRaisingEvents = true;
+                    }
                     return (string?)JsonConvert.SerializeObject(new { result = "OK", error = "" });
                 }
                 else
@@ -310,10 +320,15 @@ namespace Photino.FluxPose_UI
                             unzippedStream.ReadExactly(fileData);
                             Console.WriteLine("Unzipped firmware from .zip file");
                         }
+                        else
+                        {
+                            throw new InvalidDataException("No .bin or .raw firmware file in the .zip file");
+                        }
                     }
                     catch (Exception e)
                     {
                         Console.WriteLine("Error unzipping firmware: " + e.Message);
+                        throw;
                     }
                     finally
                     {
@@ -399,6 +414,19 @@ namespace Photino.FluxPose_UI
 
             appBuilder.WebHost.UseUrls(baseUrl);
             var app = appBuilder.Build();
+
+            //only the window's own page may send requests, not other web pages open in a browser
+            string ownOrigin = baseUrl;
+            app.Use(async (context, next) =>
+            {
+                string origin = context.Request.Headers.Origin.ToString();
+                if (origin != "" && origin != ownOrigin)
+                {
+                    context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                    return;
+                }
+                await next();
+            });
 
             app.UseStaticFiles(new StaticFileOptions
             {
@@ -495,7 +523,15 @@ namespace Photino.FluxPose_UI
                         Console.WriteLine("File change detected: " + e.FullPath);
                         Thread.Sleep(1500);
 
-                        StartFirmwareUpload(deviceID, File.ReadAllBytes(e.FullPath));
+                        try
+                        {
+                            StartFirmwareUpload(deviceID, File.ReadAllBytes(e.FullPath));
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine("Error reading firmware file: " + ex.Message);
+                            ShowToastMessage(ToastMessageType.Error, "Error reading firmware file: " + ex.Message);
+                        }
 
                         newWatcher.EnableRaisingEvents = true;
                     };
@@ -506,7 +542,15 @@ namespace Photino.FluxPose_UI
                         Console.WriteLine("File created: " + e.FullPath);
                         Thread.Sleep(1500);
 
-                        StartFirmwareUpload(deviceID, File.ReadAllBytes(e.FullPath));
+                        try
+                        {
+                            StartFirmwareUpload(deviceID, File.ReadAllBytes(e.FullPath));
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine("Error reading firmware file: " + ex.Message);
+                            ShowToastMessage(ToastMessageType.Error, "Error reading firmware file: " + ex.Message);
+                        }
 
                         newWatcher.EnableRaisingEvents = true;
                     };
