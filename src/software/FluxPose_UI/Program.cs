@@ -61,7 +61,7 @@ namespace Photino.FluxPose_UI
             #region Backend Endpoints
             server.MapGet("/master/{*path}", (string path, string query) =>
             {
-                return (string?)StaticData.communicator.SendMasterBlindUIRequest(path + "?" + query);
+                return StaticData.communicator.SendMasterBlindUIRequest(path + "?" + query);
             });
             server.MapPost("/uploadFirmware/{deviceID}/", async (uint deviceID, HttpContext context) =>
             {
@@ -72,7 +72,7 @@ namespace Photino.FluxPose_UI
                 //then do upload on a background thread to avoid blocking the web UI
                 _ = Task.Run(() => StartFirmwareUpload(deviceID, fileData));
 
-                return (string?)JsonConvert.SerializeObject(new { result = "OK", error = "" });
+                return JsonConvert.SerializeObject(new { result = "OK", error = "" });
             }).DisableAntiforgery();
             server.MapPost("/setFirmwareWatcher/{deviceID}/", async (uint deviceID, HttpContext context) =>
             {
@@ -110,7 +110,7 @@ namespace Photino.FluxPose_UI
             server.MapGet("/getFirmwareWatcherPath/{deviceID}/", (uint deviceID) =>
             {
                 StaticData.UISettingsCurrent.firmwareWatcherPaths.TryGetValue(deviceID, out var path);
-                return (string?)JsonConvert.SerializeObject(new { result = "OK", path = JsonConvert.SerializeObject(path) });
+                return JsonConvert.SerializeObject(new { result = "OK", path = JsonConvert.SerializeObject(path) });
             });
             server.MapPost("/openWebpageInDefaultBrowser", (string url) =>
             {
@@ -138,17 +138,17 @@ namespace Photino.FluxPose_UI
                     }
                     catch (Exception ex)
                     {
-                        return (string?)JsonConvert.SerializeObject(new { result = "Error", error = ex.Message });
+                        return JsonConvert.SerializeObject(new { result = "Error", error = ex.Message });
                     }
                     finally
                     {
                         watcher.EnableRaisingEvents = true;
                     }
-                    return (string?)JsonConvert.SerializeObject(new { result = "OK", error = "" });
+                    return JsonConvert.SerializeObject(new { result = "OK", error = "" });
                 }
                 else
                 {
-                    return (string?)JsonConvert.SerializeObject(new { result = "Error", error = "No file watcher for device" });
+                    return JsonConvert.SerializeObject(new { result = "Error", error = "No file watcher for device" });
                 }
             }).DisableAntiforgery();
             server.MapGet("/backend/{path}", (string path) =>
