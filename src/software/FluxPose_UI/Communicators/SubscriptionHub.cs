@@ -75,9 +75,9 @@ namespace FluxPose_UI
 
         public void SubscribeToDevice(string tag)
         {
-            subscriptionClient.SubscribeAsJSON(tag, (a, jsonData) =>
+            subscriptionClient.SubscribeAsJSON(tag, (subscriptionName, jsonData) =>
             {
-                _hubContext.Clients.All.SendAsync("SubscriptionUpdate", a, jsonData);
+                _hubContext.Clients.All.SendAsync("SubscriptionUpdate", subscriptionName, jsonData);
             }, false, SubscriptionCallbackMode.SynchronousFromUpdateThread, false);
 
         }
