@@ -95,16 +95,14 @@ namespace FluxPose_UI
                 EndpointConnectionRequestResult result = SendRequest(sendBuffer.AsSpan(0, sendBufferLength), ref buf, TimeSpan.FromSeconds(3));
                 string output = Encoding.UTF8.GetString(buf);
 
-                string finalOutput;
                 if (result == EndpointConnectionRequestResult.Success)
                 {
-                    finalOutput = JsonConvert.SerializeObject(new ApiResponseSuccess<string, string>(result.ToString(), output));
+                    return JsonConvert.SerializeObject(new ApiResponseSuccess<string, string>(result.ToString(), output));
                 }
                 else
                 {
-                    finalOutput = JsonConvert.SerializeObject(new ApiResponseError<string, string>(result.ToString(), output));
+                    return JsonConvert.SerializeObject(new ApiResponseError<string, string>(result.ToString(), output));
                 }
-                return finalOutput;
             }
             catch (Exception ex)
             {
